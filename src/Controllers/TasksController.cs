@@ -8,8 +8,7 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Controllers
     {
         public static HttpResponseMessage Sign(Request request)
         {
-            var result = SignService.Sign(request);
-            return new HttpResponseMessage(result.Errors.Count == 0 ? HttpStatusCode.OK : HttpStatusCode.BadRequest, result);
+            return Answer(SignService.Sign(request));
         }
 
         public static HttpResponseMessage GetCertificates()
@@ -19,7 +18,11 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Controllers
 
         public static HttpResponseMessage GetCertificate(Request request)
         {
-            var result = SignService.GetCertificate(request.SerialNumber);
+            return Answer(SignService.GetCertificate(request.SerialNumber));
+        }
+
+        private static HttpResponseMessage Answer<T>(Response<T> result)
+        {
             return new HttpResponseMessage(result.Errors.Count == 0 ? HttpStatusCode.OK : HttpStatusCode.BadRequest, result);
         }
     }
