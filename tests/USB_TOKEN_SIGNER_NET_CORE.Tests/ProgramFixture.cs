@@ -30,6 +30,7 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
 
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "USB_TOKEN_SIGNER_NET_CORE.exe");
             program = Start("mono", $"\"{exe}\"");
+            program.BeginOutputReadLine(); // drain what it prints, so it never blocks on a full pipe
             for (var i = 0; i < 120 && !Answers(); i++)
                 Thread.Sleep(500);
         }
