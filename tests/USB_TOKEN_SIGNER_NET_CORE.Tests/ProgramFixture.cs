@@ -26,7 +26,7 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
             Run("certmgr", "-importKey -c -p 1234 My t.pfx");
             Run("openssl", "x509 -in c.pem -outform DER -out c.der");
             Certificate = new X509Certificate2(Path.Combine(Home, "c.der"));
-            SerialNumber = Run("openssl", "x509 -in c.pem -noout -serial").Trim().Substring("serial=".Length);
+            SerialNumber = Certificate.SerialNumber; // Mono's form, as the store lists it (openssl drops a leading 00)
 
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "USB_TOKEN_SIGNER_NET_CORE.exe");
             program = Start("mono", $"\"{exe}\"");
