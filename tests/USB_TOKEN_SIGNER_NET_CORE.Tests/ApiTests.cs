@@ -37,13 +37,13 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
             var (status, json) = Send(HttpMethod.Get, "api/tasks/getcertificates");
 
             Assert.Equal(HttpStatusCode.OK, status);
-            Assert.Contains(json.EnumerateArray(), c => c.GetProperty("SerialNumber").GetString() == program.SerialNumber);
+            Assert.Contains(json.EnumerateArray(), c => c.GetProperty("SerialNumber").GetString() == program.Certificate.SerialNumber);
         }
 
         [Fact]
         public void GetCertificate_FindsBySerialNumberInAnyCase_AndSaysWhenMissing()
         {
-            var (status, json) = Send(HttpMethod.Post, "api/tasks/getcertificate", new { SerialNumber = program.SerialNumber.ToLowerInvariant() });
+            var (status, json) = Send(HttpMethod.Post, "api/tasks/getcertificate", new { SerialNumber = program.Certificate.SerialNumber.ToLowerInvariant() });
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal("CN=Test Signer", json.GetProperty("Data").GetProperty("Subject").GetString());
             Assert.True(json.GetProperty("Data").GetProperty("HasPrivateKey").GetBoolean());
@@ -58,7 +58,7 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
         {
             var hashes = new[] { "một", "hai" }.Select(s => SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(s))).ToArray();
             var (status, json) = Send(HttpMethod.Post, "api/tasks/sign",
-                new { SerialNumber = program.SerialNumber, HashData = hashes.Select(Convert.ToBase64String) });
+                new { SerialNumber = program.Certificate.SerialNumber, HashData = hashes.Select(Convert.ToBase64String) });
             Assert.Equal(HttpStatusCode.OK, status);
             var signatures = json.GetProperty("Data").EnumerateArray().Select(s => Convert.FromBase64String(s.GetString())).ToArray();
             Assert.Equal(2, signatures.Length);
@@ -67,7 +67,7 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
                 Assert.True(rsa.VerifyHash(hashes[i], signatures[i], HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
 
             (status, json) = Send(HttpMethod.Post, "api/tasks/sign",
-                new { SerialNumber = program.SerialNumber, HashData = new[] { Convert.ToBase64String(hashes[0]), "không phải base64", Convert.ToBase64String(hashes[1]) } });
+                new { SerialNumber = program.Certificate.SerialNumber, HashData = new[] { Convert.ToBase64String(hashes[0]), "không phải base64", Convert.ToBase64String(hashes[1]) } });
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal(1, json.GetProperty("Data").GetArrayLength());
             Assert.Equal(1, json.GetProperty("Errors").GetArrayLength());

@@ -13,7 +13,6 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
     {
         public readonly string Home = Path.Combine(Path.GetTempPath(), "vsigner-" + Guid.NewGuid().ToString("N"));
         public readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://localhost:9000/") };
-        public readonly string SerialNumber;
         public readonly X509Certificate2 Certificate;
         private readonly Process program;
 
@@ -25,8 +24,7 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
             Run("certmgr", "-add -c -p 1234 My t.pfx");
             Run("certmgr", "-importKey -c -p 1234 My t.pfx");
             Run("openssl", "x509 -in c.pem -outform DER -out c.der");
-            Certificate = new X509Certificate2(Path.Combine(Home, "c.der"));
-            SerialNumber = Certificate.SerialNumber; // Mono's form, as the store lists it (openssl drops a leading 00)
+            Certificate = new X509Certificate2(Path.Combine(Home, "c.der")); // its SerialNumber has the store's form (openssl's drops a leading 00)
 
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "USB_TOKEN_SIGNER_NET_CORE.exe");
             program = Start("mono", $"\"{exe}\"");
@@ -53,14 +51,13 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
             return Process.Start(startInfo);
         }
 
-        private string Run(string fileName, string arguments)
+        private void Run(string fileName, string arguments)
         {
             using var process = Start(fileName, arguments);
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             if (process.ExitCode != 0)
                 throw new InvalidOperationException($"{fileName} {arguments}: {output}");
-            return output;
         }
 
         public void Dispose()
