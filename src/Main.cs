@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -68,42 +69,51 @@ namespace USB_TOKEN_SIGNER_NET_CORE
             response.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
 
 
-            if (request.HttpMethod == "POST" && request.Url.AbsolutePath.ToLower() == "/api/tasks/sign") // Sign
+            try
             {
-                using (var reader = new System.IO.StreamReader(request.InputStream, request.ContentEncoding))
+                if (request.HttpMethod == "POST" && request.Url.AbsolutePath.ToLower() == "/api/tasks/sign") // Sign
                 {
-                    var requestData = JsonSerializer.Deserialize<USB_TOKEN_SIGNER_NET_CORE.Models.Request>(reader.ReadToEnd());
-                    HttpResponseMessage result = TasksController.Sign(requestData);
+                    using (var reader = new System.IO.StreamReader(request.InputStream, request.ContentEncoding))
+                    {
+                        var requestData = JsonSerializer.Deserialize<USB_TOKEN_SIGNER_NET_CORE.Models.Request>(reader.ReadToEnd());
+                        HttpResponseMessage result = TasksController.Sign(requestData);
+                        response.StatusCode = (int)result.StatusCode;
+                        responseString = result.Message;
+                    }
+                }
+                else if (request.HttpMethod == "GET" && request.Url.AbsolutePath.ToLower() == "/api/tasks/getcertificates") // GetCertificates
+                {
+                    HttpResponseMessage result = TasksController.GetCertificates();
                     response.StatusCode = (int)result.StatusCode;
                     responseString = result.Message;
                 }
+                else if (request.HttpMethod == "POST" && request.Url.AbsolutePath.ToLower() == "/api/tasks/getcertificate") // GetCertificate
+                {
+                    using (var reader = new System.IO.StreamReader(request.InputStream, request.ContentEncoding))
+                    {
+                        var requestData = JsonSerializer.Deserialize<USB_TOKEN_SIGNER_NET_CORE.Models.Request>(reader.ReadToEnd());
+                        HttpResponseMessage result = TasksController.GetCertificate(requestData);
+                        response.StatusCode = (int)result.StatusCode;
+                        responseString = result.Message;
+                    }
+                }
+                else if (request.HttpMethod == "OPTIONS") // OPTIONS
+                {
+                    response.StatusCode = (int)200;
+                    response.Close();
+                    return;
+                }
+                else
+                {
+                    responseString = "404 Not Found";
+                    response.StatusCode = (int)404;
+                }
             }
-            else if (request.HttpMethod == "GET" && request.Url.AbsolutePath.ToLower() == "/api/tasks/getcertificates") // GetCertificates
+            catch (Exception ex) // JSON hỏng hoặc thiếu dữ liệu: trả lỗi thay vì làm dừng chương trình
             {
-                HttpResponseMessage result = TasksController.GetCertificates();
+                HttpResponseMessage result = new HttpResponseMessage(HttpStatusCode.BadRequest, new Response<object> { Errors = ex.GetAllExceptionMessages().ToList() });
                 response.StatusCode = (int)result.StatusCode;
                 responseString = result.Message;
-            }
-            else if (request.HttpMethod == "POST" && request.Url.AbsolutePath.ToLower() == "/api/tasks/getcertificate") // GetCertificate
-            {
-                using (var reader = new System.IO.StreamReader(request.InputStream, request.ContentEncoding))
-                {
-                    var requestData = JsonSerializer.Deserialize<USB_TOKEN_SIGNER_NET_CORE.Models.Request>(reader.ReadToEnd());
-                    HttpResponseMessage result = TasksController.GetCertificate(requestData);
-                    response.StatusCode = (int)result.StatusCode;
-                    responseString = result.Message;
-                }
-            }
-            else if (request.HttpMethod == "OPTIONS") // OPTIONS
-            {
-                response.StatusCode = (int)200;
-                response.Close();
-                return;
-            }
-            else
-            {
-                responseString = "404 Not Found";
-                response.StatusCode = (int)404;
             }
 
 

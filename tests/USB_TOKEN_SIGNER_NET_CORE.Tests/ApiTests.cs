@@ -25,7 +25,7 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
         {
             var request = new HttpRequestMessage(method, path);
             if (body != null)
-                request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+                request.Content = new StringContent(body as string ?? JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             using var response = program.Client.SendAsync(request).Result;
             var json = JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement;
             return (response.StatusCode, json);
@@ -75,6 +75,15 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
             (status, json) = Send(HttpMethod.Post, "api/tasks/sign", new { SerialNumber = "00", HashData = new string[0] });
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.StartsWith("Không tìm thấy chứng thư số đã đăng ký!", json.GetProperty("Errors")[0].GetString());
+
+            // a body that is no JSON, or has no hash list, is a bad request and the program goes on serving
+            foreach (var body in new object[] { "không phải json", new { SerialNumber = program.Certificate.SerialNumber } })
+            {
+                (status, json) = Send(HttpMethod.Post, "api/tasks/sign", body);
+                Assert.Equal(HttpStatusCode.BadRequest, status);
+                Assert.NotEmpty(json.GetProperty("Errors").EnumerateArray());
+            }
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Get, "api/tasks/getcertificates").Item1);
         }
 
         [Fact]
