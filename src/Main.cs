@@ -176,8 +176,9 @@ namespace USB_TOKEN_SIGNER_NET_CORE
                 {
                     foreach (var sub in lzmaKey.GetSubKeyNames())
                     {
-                        using var sk = lzmaKey.OpenSubKey(sub);
-                        if (sk != null) { productCode = sub; break; }
+                        using var sk = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{sub}")
+                                       ?? Registry.LocalMachine.OpenSubKey($@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{sub}");
+                        if (sk?.GetValue("DisplayName") as string == "FENDANIA Signer") { productCode = sub; break; }
                     }
                 }
 

@@ -106,5 +106,12 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
                 Thread.Sleep(100); // Mono writes its registry a few seconds after a change
             Assert.Contains("name=\"USB_TOKEN_SIGNER_NET_CORE\"", File.ReadAllText(run));
         }
+
+        [Fact]
+        public void LegacyCleanup_LeavesAnotherProductOfTheSameInstaller()
+        {
+            // the fixture made the legacy folder and another product's installer key; msiexec.exe would write "uninstalled"
+            Assert.False(File.Exists(Path.Combine(program.Home, "uninstalled")));
+        }
     }
 }

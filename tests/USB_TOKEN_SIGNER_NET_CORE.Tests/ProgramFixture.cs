@@ -19,6 +19,13 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
         public ProgramFixture()
         {
             Directory.CreateDirectory(Path.Combine(Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"));
+            // Under Mono the legacy Windows folder is a plain name in the working folder; the machine's registry
+            // holds another product of the legacy installer, and a stand-in msiexec.exe records an uninstall.
+            Directory.CreateDirectory(Path.Combine(Home, @"C:\Program Files (x86)\FENDANIA Group\FENDANIA Signer"));
+            Directory.CreateDirectory(Path.Combine(Home, "machine/LocalMachine/software/caphyon/advanced installer/lzma/{11111111-2222-3333-4444-555555555555}"));
+            Directory.CreateDirectory(Path.Combine(Home, "bin"));
+            File.WriteAllText(Path.Combine(Home, "bin/msiexec.exe"), "#!/bin/sh\necho \"$@\" > uninstalled\n");
+            Run("chmod", "+x bin/msiexec.exe");
             Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 30 -subj \"/CN=Test Signer\"");
             Run("openssl", "pkcs12 -export -legacy -inkey k.pem -in c.pem -out t.pfx -passout pass:1234");
             Run("certmgr", "-add -c -p 1234 My t.pfx");
@@ -48,6 +55,8 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Tests
                 RedirectStandardOutput = true
             };
             startInfo.EnvironmentVariables["HOME"] = Home;
+            startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Home, "machine");
+            startInfo.EnvironmentVariables["PATH"] = Path.Combine(Home, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             return Process.Start(startInfo);
         }
 
