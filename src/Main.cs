@@ -139,6 +139,7 @@ namespace USB_TOKEN_SIGNER_NET_CORE
             var result = UpdateService.CheckForUpdates(DownLoadProcessing);
             if (result.UpdateAvailable) // Có bản cập mới 
             {
+                notifyIcon1.ContextMenuStrip.Items[0].Click -= ClickUpdates;
                 notifyIcon1.ContextMenuStrip.Items[0].Click += ClickUpdates;
                 DownLoadProcessing(result.Text);
             }

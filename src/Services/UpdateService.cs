@@ -70,7 +70,7 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Services
                         MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 else
-                    CheckForUpdates(GetPercentDownload);
+                    return CheckForUpdates(GetPercentDownload);
             }
 
             return new UpdateModel { UpdateAvailable = false };
@@ -99,7 +99,8 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Services
                     {
                         fs.Write(buffer, 0, bytesRead);
                         totalBytesRead += bytesRead;
-                        percentage = (double)totalBytesRead / totalBytesToRead * 100;
+                        if (totalBytesToRead > 0) // máy chủ không gửi Content-Length thì ContentLength là -1
+                            percentage = (double)totalBytesRead / totalBytesToRead * 100;
                         GetPercentDownload.Invoke($"Đang tải {percentage:F0}%");
                     }
                 }
