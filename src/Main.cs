@@ -35,12 +35,12 @@ namespace USB_TOKEN_SIGNER_NET_CORE
             }
             SetStartup();
 
-            var components = new ContextMenuStrip();
+            var contextMenu = new ContextMenuStrip();
             var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            components.Items.Add("Phiên bản: " + version, null, null);
-            components.Items.Add("Thoát", null, OnExit);
+            contextMenu.Items.Add("Phiên bản: " + version, null, null);
+            contextMenu.Items.Add("Thoát", null, OnExit);
             notifyIcon1.Text = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
-            notifyIcon1.ContextMenuStrip = components;
+            notifyIcon1.ContextMenuStrip = contextMenu;
 
             new Thread(() => { CheckForUpdates(); }) { Priority = ThreadPriority.BelowNormal }.Start();
 
@@ -99,14 +99,14 @@ namespace USB_TOKEN_SIGNER_NET_CORE
                 }
                 else if (request.HttpMethod == "OPTIONS") // OPTIONS
                 {
-                    response.StatusCode = (int)200;
+                    response.StatusCode = (int)HttpStatusCode.OK;
                     response.Close();
                     return;
                 }
                 else
                 {
                     responseString = "404 Not Found";
-                    response.StatusCode = (int)404;
+                    response.StatusCode = (int)HttpStatusCode.NotFound;
                 }
             }
             catch (Exception ex) // JSON hỏng hoặc thiếu dữ liệu: trả lỗi thay vì làm dừng chương trình
