@@ -35,13 +35,13 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Services
             Log("INFO", "GetCertificates: bắt đầu lấy danh sách chứng thư");
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.MaxAllowed);
-            var certPath = store.Certificates
+            var certificates = store.Certificates
                                 .Cast<X509Certificate2>()
                                 .Where(x => x.HasPrivateKey && x.Extensions.Count > 0)
                                 .ToList();
-            Log("INFO", $"GetCertificates: tìm thấy {certPath.Count} chứng thư");
+            Log("INFO", $"GetCertificates: tìm thấy {certificates.Count} chứng thư");
 
-            foreach (var cert in certPath)
+            foreach (var cert in certificates)
             {
                 Log("INFO", $"GetCertificates: serial={cert.SerialNumber}, subject={cert.SubjectName.Name}");
                 yield return new
