@@ -80,8 +80,7 @@ namespace USB_TOKEN_SIGNER_NET_CORE.Services
         {
             try
             {
-                var fileName = updateConfig.FileName;
-                var tempInstallerPath = Path.Combine(Path.GetTempPath(), fileName);
+                var tempInstallerPath = Path.Combine(Path.GetTempPath(), updateConfig.FileName);
                 if (File.Exists(tempInstallerPath))
                     File.Delete(tempInstallerPath);
                 WebRequest request = WebRequest.Create(updateConfig.InstallerUrl);
